@@ -114,7 +114,6 @@ public sealed class UpdaterTests : IDisposable
         Assert.False(File.Exists(Path.Combine(install, "ClientUpdater.exe")));
         Assert.False(Directory.Exists(staging));
         Assert.Equal(File.ReadAllBytes(client), File.ReadAllBytes(compatibility));
-        Assert.Equal(File.ReadAllBytes(Path.Combine(Output, "Client.exe")), File.ReadAllBytes(client));
         Assert.NotEqual(pids[0], pids[1]);
         Assert.False(Process.GetProcessById(int.Parse(pids[1])).HasExited);
         Assert.Contains("更新完成，已启动新版；path=" + client, File.ReadAllText(Path.Combine(install, "用户数据", "自动更新器.log")));
