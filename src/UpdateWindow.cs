@@ -229,8 +229,8 @@ internal sealed class UpdateWindow : Form
             {
                 try
                 {
-                    var p = Process.Start(new ProcessStartInfo(mainExe) { WorkingDirectory = _destination, UseShellExecute = true });
-                    Log("更新完成，已启动新版；path=" + mainExe + "；pid=" + (p == null ? 0 : p.Id));
+                    using (var p = Process.Start(new ProcessStartInfo(mainExe) { WorkingDirectory = _destination, UseShellExecute = true }))
+                        Log("更新完成，已启动新版；path=" + mainExe + "；pid=" + (p == null ? 0 : p.Id));
                     startException = null;
                     break;
                 }
@@ -274,7 +274,11 @@ internal sealed class UpdateWindow : Form
                 foreach (Process p in Process.GetProcessesByName(name))
                 {
                     // Skips this updater in case its process name matches one of the client names.
-                    if (p.Id != Process.GetCurrentProcess().Id) processIds.Add(p.Id);
+                    using (p)
+                    using (Process current = Process.GetCurrentProcess())
+                    {
+                        if (p.Id != current.Id) processIds.Add(p.Id);
+                    }
                 }
             }
             catch (Exception exception)
@@ -337,18 +341,21 @@ internal sealed class UpdateWindow : Form
             if (!anyRunning) break;
             Thread.Sleep(250);
         }
-        foreach (Process p in processes)
+        try
         {
-            try
+            foreach (Process p in processes)
             {
-                // Any survivor aborts the update here, before any file is replaced.
-                // InvalidOperationException from HasExited is ignored; every handle is disposed
-                // either way.
-                if (!p.HasExited) throw new IOException("旧版 Cyrovo 仍在运行，无法安全更新；pid=" + p.Id);
+                try
+                {
+                    // Any survivor aborts the update here, before any file is replaced.
+                    // InvalidOperationException from HasExited is ignored.
+                    if (!p.HasExited) throw new IOException("旧版 Cyrovo 仍在运行，无法安全更新；pid=" + p.Id);
+                }
+                catch (InvalidOperationException) { }
             }
-            catch (InvalidOperationException) { }
-            finally { p.Dispose(); }
         }
+        // Every handle is disposed either way, also those after a survivor.
+        finally { foreach (Process p in processes) p.Dispose(); }
         Log("旧版进程清理完成");
     }
 
