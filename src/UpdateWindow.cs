@@ -214,13 +214,13 @@ internal sealed class UpdateWindow : Form
             string launcher = Path.Combine(_destination, "Cyrovo.exe");
             // Prefers Cyrovo.exe in the install folder, then the path the client passed in.
             string mainExe = File.Exists(launcher) ? launcher : (File.Exists(_appPath) ? _appPath : Path.Combine(_destination, "Cyrovo.exe"));
-            string mainWindowCompatibilityName = Path.Combine(_destination, "点子天工.exe");
+            string compatibilityExe = Path.Combine(_destination, "点子天工.exe");
             // Keeps the file named 点子天工.exe in step with the main executable when both exist as
             // different files; a failure here is ignored.
-            if (File.Exists(mainExe) && File.Exists(mainWindowCompatibilityName) &&
-                !string.Equals(Path.GetFullPath(mainExe), Path.GetFullPath(mainWindowCompatibilityName), StringComparison.OrdinalIgnoreCase))
+            if (File.Exists(mainExe) && File.Exists(compatibilityExe) &&
+                !string.Equals(Path.GetFullPath(mainExe), Path.GetFullPath(compatibilityExe), StringComparison.OrdinalIgnoreCase))
             {
-                try { CopyWithRetry(mainExe, mainWindowCompatibilityName); } catch { }
+                try { CopyWithRetry(mainExe, compatibilityExe); } catch { }
             }
             Exception startException = null;
             // Up to 12 launch attempts 500 ms apart, about 6 s, before reporting that files were
