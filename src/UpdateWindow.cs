@@ -213,7 +213,7 @@ internal sealed class UpdateWindow : Form
             try { Directory.Delete(_staging, true); } catch { }
             string launcher = Path.Combine(_destination, "Cyrovo.exe");
             // Prefers Cyrovo.exe in the install folder, then the path the client passed in.
-            string mainExe = File.Exists(launcher) ? launcher : (File.Exists(_appPath) ? _appPath : Path.Combine(_destination, "Cyrovo.exe"));
+            string mainExe = File.Exists(launcher) ? launcher : (File.Exists(_appPath) ? _appPath : launcher);
             string compatibilityExe = Path.Combine(_destination, "点子天工.exe");
             // Keeps the file named 点子天工.exe in step with the main executable when both exist as
             // different files; a failure here is ignored.
